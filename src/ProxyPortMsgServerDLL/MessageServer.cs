@@ -9,7 +9,6 @@ using Nito.AsyncEx;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility.PrxLog;
 using Message = Proxy.Mono.Transport.MsgServer.Message;
-using Proxy.Mono.Transport.Security;
 using HRESULT = Proxy.Mono.Utility.PrxCom.HRESULT;
 using ErrorEventArgs = Proxy.Mono.Transport.PrxNetClient.ErrorEventArgs;
 
@@ -21,9 +20,9 @@ namespace Proxy.Mono.Transport.MsgServer
         public bool AutoStart { set { m_AutoStart = value; } }
         public bool AutoStop { set { m_AutoStop = value; } }
 
-        private EventHandler<ConnectionProgressEventArgs> ConnectionProgress;
-        private EventHandler<ErrorEventArgs> ConnectFailed;
-        private EventHandler<ErrorEventArgs> GeneralFailureError;
+        public event EventHandler<ConnectionProgressEventArgs> ConnectionProgress;
+        public event EventHandler<ErrorEventArgs> ConnectFailed;
+        public event EventHandler<ErrorEventArgs> GeneralFailureError;
 
         public event EventHandler<ConnectedEventArgs> ConnectSucceeded;
         public event EventHandler<DisconnectedEventArgs> Disconnected;
@@ -565,6 +564,7 @@ namespace Proxy.Mono.Transport.MsgServer
         {
             Log.WriteDebug(32768ul, "OnAppBeginReading called.");
             incomingStream = application.IncomingStream;
+            outgoingStream = application.OutgoingStream;
             Log.WriteDebug(32768ul, "OnAppBeginReading setting m_BeginReading");
             m_BeginReading.Set();
             m_BeginWriting.Set();

@@ -30,6 +30,11 @@ namespace Proxy.Mono.Transport.MsgServer
             SetMessage(rMsgType, rMsgData);
         }
 
+        public Message(UInt32 rMsgID, UInt32 rMsgType)
+            : this(rMsgID, rMsgType, null)
+        {
+        }
+
         public async static Task<Message> ReadMessage(Stream stream, bool useV2Header)
         {
             Message msg = new Message();
@@ -249,6 +254,32 @@ namespace Proxy.Mono.Transport.MsgServer
         {
             return (servSlot << 16) | (cmdId & 0xFFFF);
         }
+
+        // Message types; a type's high word is the slot of the request target that it is for.
+        public static class MsgType
+        {
+            public const UInt32 MSG_RESULT = (UInt32)MessageType.MSG_RESULTCODE;
+            public const UInt32 MSG_ERR_DISCONNECT = 0x00008001;
+            public const UInt32 MSG_RPC_CMD_INVOKE = 0x00000002;     // slot of the RpcServer
+            public const UInt32 MSG_DB_QUERY = (UInt32)MessageType.MSG_DB_QUERY;
+            public const UInt32 MSG_DB_QUERYEX = (UInt32)MessageType.MSG_DB_QUERYEX;
+            public const UInt32 MSG_DB_DATASET = (UInt32)MessageType.MSG_DB_DATASET;
+            public const UInt32 MSG_DB_FLAGS = (UInt32)MessageType.MSG_DB_FLAGS;
+            public const UInt32 MSG_DB_SET = (UInt32)MessageType.MSG_DB_SET;
+            public const UInt32 MSG_DB_SET_GET = (UInt32)MessageType.MSG_DB_SET_GET;
+            public const UInt32 MSG_DB_GET = (UInt32)MessageType.MSG_DB_GET;
+            public const UInt32 MSG_DB_DELETE = (UInt32)MessageType.MSG_DB_DELETE;
+            public const UInt32 MSG_DB_DELETEEX = (UInt32)MessageType.MSG_DB_DELETEEX;
+            public const UInt32 MSG_DB_NOTIFICATION = (UInt32)MessageType.MSG_DB_NOTIFICATION;
+            public const UInt32 MSG_DB_ROW = (UInt32)MessageType.MSG_DB_RECORD;
+        }
+    }
+
+    public static class MessageEnum
+    {
+        public const UInt32 RESULT = Message.MsgType.MSG_RESULT;
+        public const UInt32 DISCONNECT = Message.MsgType.MSG_ERR_DISCONNECT;
+        public const UInt32 DESTINATION_RPC = Message.MsgType.MSG_RPC_CMD_INVOKE;
     }
 
 }

@@ -1,6 +1,5 @@
 using System;
 using Proxy.Mono.Utility.PrxLog;
-using Proxy.Mono.Utility.PrxTransport;
 using Proxy.Mono.Utility.PrxCom;
 namespace Proxy.Mono.Transport.MsgServer
 {

@@ -1,5 +1,4 @@
 using System;
-using Proxy.Mono.Utility.PrxDebug;
 using Proxy.Mono.Utility.PrxLog;
 using Proxy.Mono.Utility.PrxCom;
 namespace Proxy.Mono.Transport.MsgServer
@@ -24,7 +23,7 @@ namespace Proxy.Mono.Transport.MsgServer
 	/// </summary>
 	public abstract class TableCB
 	{
-		private EventHandler<TableCBEventArgs> TableCBEvent;
+		public event EventHandler<TableCBEventArgs> TableCBEvent;
 		protected int m_nRows;
 		protected int m_nTotalBytes;
 

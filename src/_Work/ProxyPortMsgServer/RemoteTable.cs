@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using Proxy.Mono.Puertosproxy;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxLog;
