@@ -142,8 +142,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 Debug.Log.WriteInfo(0, "connection ended: {0}", e.Message);
             }
             await writer.CompleteAsync();
+            // MessageServer's handler waits for its read loop to end: it gets a thread of its own, not a pool thread.
             if (!m_Closed)
-                Disconnected?.Invoke(this, new DisconnectedEventArgs(HRESULT.E_NETSESSION_PEER_DISCONNECT));
+                _ = Task.Factory.StartNew(() => Disconnected?.Invoke(this, new DisconnectedEventArgs(HRESULT.E_NETSESSION_PEER_DISCONNECT)), TaskCreationOptions.LongRunning);
         }
 
         public bool RequestStartIncoming()
