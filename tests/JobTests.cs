@@ -110,7 +110,7 @@ namespace Proxy.Mono.MsgServer.Tests
         }
 
         [Fact]
-        public async Task DisconnectReachesThePeerAndFailsItsNewCalls()
+        public async Task DisconnectReachesThePeerFailsItsNewCallsAndLetsBothConnectAgain()
         {
             var (station, viewer) = await PairAsync();
             var disconnected = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -118,6 +118,10 @@ namespace Proxy.Mono.MsgServer.Tests
             station.Disconnect();
             Assert.True(HRESULT.FAILED(await disconnected.Task.WaitAsync(Soon)));
             Assert.True(HRESULT.FAILED(await new RpcClient(viewer, 7).InvokeAsync().WaitAsync(Soon)));
+
+            var gateway = new StationGateway(0);
+            Assert.Equal(new[] { true, true }, await Task.WhenAll(ConnectAsync(station, gateway.Port), ConnectAsync(viewer, gateway.Port)));
+            Assert.Equal(unchecked((int)0x80004001), await new RpcClient(viewer, 7).InvokeAsync().WaitAsync(Soon));
         }
     }
 

@@ -252,6 +252,9 @@ namespace Proxy.Mono.Transport.MsgServer
 
             m_BeginReading.Reset();
             m_BeginWriting.Reset();
+            m_TerminateThread = false;
+            m_ConnectSucceededFired = false;
+            m_GotFirstRequestStart = false;
 
             m_OnServerSideOfConnection = false;
             application = new ClientApplication(false, null, m_AutoStart, m_AutoStop, AppSpecificProcessId);
