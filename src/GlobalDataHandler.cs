@@ -15,7 +15,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		public GlobalDataHandler(ref byte[] data)
 		{
 			data_ = data;
-			index_ = (int)0;
+			index_ = 0;
 			maxData_ = data.Length;
 		}
 
@@ -27,7 +27,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			UInt32 uiLength = 0;
 			UInt32 uiTag = 0;
-			int nOffset = (int)0;
+			int nOffset = 0;
 			int nValueOffset;
 			long dwNow;
 
@@ -36,7 +36,7 @@ namespace Proxy.Mono.Transport.MsgServer
 				if (uiTag == (UInt32)PRX_TAG.PRX_TAG_PAYLOAD)
 				{
 					// check size to prevent overflow 
-					int len = (int)Math.Min((int)Math.Min(uiLength, Int32.MaxValue), maxData_-m_nTotalBytes);
+					int len = Math.Min((int)Math.Min(uiLength, Int32.MaxValue), maxData_-m_nTotalBytes);
 					
 					Array.Copy(pRecord.Data, nValueOffset, data_, index_, len);
 
@@ -53,7 +53,7 @@ namespace Proxy.Mono.Transport.MsgServer
 			if (dwNow - m_dwLastNotify >= DB_NOTIFY_ROW_INTERVAL)
 			{
 				m_dwLastNotify = dwNow;
-				FireTableCBEvent(((int)uiLength));
+				FireTableCBEvent((int)uiLength);
 			}
 		}
 	}

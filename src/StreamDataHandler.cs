@@ -16,7 +16,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		public StreamDataHandler(Stream stream)
 		{
 			stream_ = stream;
-			index_ = (int)0;
+			index_ = 0;
 		}
 
 		/// <summary>
@@ -27,7 +27,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			UInt32 uiLength = 0;
 			UInt32 uiTag = 0;
-			int nOffset = (int)0;
+			int nOffset = 0;
 			int nValueOffset;
 			long dwNow;
 
@@ -56,7 +56,7 @@ namespace Proxy.Mono.Transport.MsgServer
 			if (dwNow - m_dwLastNotify >= DB_NOTIFY_ROW_INTERVAL)
 			{
 				m_dwLastNotify = dwNow;
-				FireTableCBEvent(((int)uiLength));
+				FireTableCBEvent((int)uiLength);
 			}
 		}
 	}

@@ -58,7 +58,7 @@ namespace Proxy.Mono.MsgServer.Tests
             rpcDirectory.RegisterServer(MessageEnum.DESTINATION_RPC, new TimesTenHandler());
             var replies = new Replies();
             new RpcServer(rpcDirectory).Request(new Message(2, Message.MakeSlotCommand(MessageEnum.DESTINATION_RPC, 1), new RpcCommand(7).GetBytes()), replies);
-            Assert.Equal(unchecked((int)0x80004001), Assert.Single(replies.Sent).Result);
+            Assert.Equal(HRESULT.E_NOTIMPL, Assert.Single(replies.Sent).Result);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace Proxy.Mono.MsgServer.Tests
             Assert.Equal(70, await new RpcClient(viewer, 7).InvokeAsync().WaitAsync(Soon));
 
             var (_, bareViewer) = await PairAsync();
-            Assert.Equal(unchecked((int)0x80004001), await new RpcClient(bareViewer, 7).InvokeAsync().WaitAsync(Soon));
+            Assert.Equal(HRESULT.E_NOTIMPL, await new RpcClient(bareViewer, 7).InvokeAsync().WaitAsync(Soon));
         }
 
         [Fact]
@@ -121,7 +121,7 @@ namespace Proxy.Mono.MsgServer.Tests
 
             var gateway = new StationGateway(0);
             Assert.Equal(new[] { true, true }, await Task.WhenAll(ConnectAsync(station, gateway.Port), ConnectAsync(viewer, gateway.Port)));
-            Assert.Equal(unchecked((int)0x80004001), await new RpcClient(viewer, 7).InvokeAsync().WaitAsync(Soon));
+            Assert.Equal(HRESULT.E_NOTIMPL, await new RpcClient(viewer, 7).InvokeAsync().WaitAsync(Soon));
         }
     }
 

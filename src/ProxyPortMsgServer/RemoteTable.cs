@@ -26,7 +26,6 @@ namespace Proxy.Mono.Transport.MsgServer
         private const uint MSG_SRV_CLOSEPIPE = 0x00008001;
         private const uint MSG_SRV_REQENUM = 0x00018000;
 
-        private const int E_INVALIDARG = unchecked((int)0x80070057);
         private const int E_UNEXPECTED_MESSAGE = unchecked((int)0x8A0F0210);
         private const int E_CONNECTION_DROPPED = unchecked((int)0x8A0F0212);
 
@@ -74,7 +73,7 @@ namespace Proxy.Mono.Transport.MsgServer
             m_Record = new Record(record);
             m_CurrentRecordSet = new RecordSet();
             m_TableCB = null;
-            int czResCode = await ExecRequest(MSPX_REQ_ENUM);
+            await ExecRequest(MSPX_REQ_ENUM);
             RecordSet rt = m_CurrentRecordSet;
             m_CurrentRecordSet = null;
             return rt;
@@ -85,7 +84,7 @@ namespace Proxy.Mono.Transport.MsgServer
             m_Record = new Record(record);
             m_CurrentRecordSet = null;
             m_TableCB = callback;
-            int czResCode = await ExecRequest(MSPX_REQ_ENUM);
+            await ExecRequest(MSPX_REQ_ENUM);
             RecordSet rt = m_CurrentRecordSet;
             m_CurrentRecordSet = null;
             return rt;
@@ -181,7 +180,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     }
                     break;
                 default:
-                    resCode = m_Result = E_INVALIDARG;
+                    resCode = m_Result = HRESULT.E_INVALIDARG;
                     break;
             }
             Log.WriteInfo(0x00010000, "RemoteTable({0})::IssueRequest nRequest=0x{1:X} nID={2} (0x{3}) {4}",

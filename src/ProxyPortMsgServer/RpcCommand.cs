@@ -38,7 +38,7 @@ namespace Proxy.Mono.Transport.MsgServer {
 
             fmt_        = ReadBlock( m.Reader, (long) dataOffset_ - fmtOffset_ );
             params_     = new object[ fmt_.Length ]; // parsing stops at the terminal NULL...
-            for ( int i = 0; ( i < fmt_.Length ) && ( fmt_[ i ] != (byte) 0 ); i++ ) {
+            for ( int i = 0; ( i < fmt_.Length ) && ( fmt_[ i ] != 0 ); i++ ) {
                 switch ( fmt_[ i ] ) {
                     case 0x01: // int
                         params_[ i ] = m.Reader.ReadInt32();

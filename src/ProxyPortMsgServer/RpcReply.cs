@@ -28,7 +28,7 @@ namespace Proxy.Mono.Transport.MsgServer {
             params_ = new object[format.Length];
 
             // count less terminal NULL..
-            for ( int i = 0; ( i < format.Length ) && ( format[i] != (byte)0 ); i++ ) {
+            for ( int i = 0; ( i < format.Length ) && ( format[i] != 0 ); i++ ) {
                 switch ( format[i] ) {
                     case 0x41: // int
                         params_[i] = m.Reader.ReadInt32();

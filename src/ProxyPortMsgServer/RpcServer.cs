@@ -31,14 +31,14 @@ namespace Proxy.Mono.Transport.MsgServer {
                 } else {
                     Log.WriteError(Proxy.Mono.Utility.PrxLog.Messages.RpcServer, "Request no server for slot {0}", m.TargetSlot );
 
-                    RpcReply re = new RpcReply( unchecked( (int) 0x80004001 ) );
+                    RpcReply re = new RpcReply( HRESULT.E_NOTIMPL );
                     Message me = new Message( m.ID, MessageEnum.RESULT, re.GetBytes() );
                     r.Reply( me );
                 }
             } else {
                 Log.WriteError(Proxy.Mono.Utility.PrxLog.Messages.RpcServer, "Request invalid opcode {0}", m.OpCode );
 
-                RpcReply rh = new RpcReply( unchecked( (int) 0x80004001 ) );
+                RpcReply rh = new RpcReply( HRESULT.E_NOTIMPL );
                 Message mh = new Message( m.ID, MessageEnum.RESULT, rh.GetBytes() );
                 r.Reply( mh );
             }

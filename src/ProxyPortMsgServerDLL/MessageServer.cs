@@ -190,7 +190,7 @@ namespace Proxy.Mono.Transport.MsgServer
                         Log.WriteError(32768ul, "RequestMessageIDAsync refused request because ReadyToAcceptRequests=FALSE");
                         return (unchecked((int)0x8A0F020A), id);
                     }
-                    m_CriticalSection.threadId = (Task.CurrentId) ?? -1;
+                    m_CriticalSection.threadId = Task.CurrentId ?? -1;
 
                     slot = GetRequest();
                     if (slot != -1)
@@ -230,7 +230,7 @@ namespace Proxy.Mono.Transport.MsgServer
         {
             using (m_PutMessageInterlock.Lock())
             {
-                using (BinaryWriter writer = new BinaryWriter(outgoingStream, (System.Text.Encoding.UTF8), true))
+                using (BinaryWriter writer = new BinaryWriter(outgoingStream, Encoding.UTF8, true))
                 {
                     message.Write(writer, m_UseV2Headers);
                     return HRESULT.S_OK;
@@ -259,7 +259,7 @@ namespace Proxy.Mono.Transport.MsgServer
             m_OnServerSideOfConnection = false;
             application = new ClientApplication(false, null, m_AutoStart, m_AutoStop, AppSpecificProcessId);
             application.ConnectFailed += OnAppConnectFailed;
-            application.ConnectSucceeded += OnAppConnectSucceeded; ;
+            application.ConnectSucceeded += OnAppConnectSucceeded;
             application.Disconnected += OnAppDisconnected;
             application.ConnectionProgress += OnAppConnectionProgress;
             application.GeneralFailureError += OnAppGeneralFailureError;
@@ -478,11 +478,11 @@ namespace Proxy.Mono.Transport.MsgServer
             {
                 Interlocked.Increment(ref m_lPutMessageDbRowCounter);
             }
-            using (var locker = await m_PutMessageInterlock.LockAsync())
+            using (await m_PutMessageInterlock.LockAsync())
             {
                 await message.WriteAsync(outgoingStream,m_UseV2Headers);
             }
-            return (HRESULT.S_OK);
+            return HRESULT.S_OK;
         }
 
         protected virtual void OnConnect() { }
@@ -637,7 +637,7 @@ namespace Proxy.Mono.Transport.MsgServer
             {
                 application.Close(false);
                 application.ConnectFailed -= OnAppConnectFailed;
-                application.ConnectSucceeded -= OnAppConnectSucceeded; ;
+                application.ConnectSucceeded -= OnAppConnectSucceeded;
                 application.Disconnected -= OnAppDisconnected;
                 application.ConnectionProgress -= OnAppConnectionProgress;
                 application.GeneralFailureError -= OnAppGeneralFailureError;
@@ -775,7 +775,7 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             else if (message.Type == Message.MsgType.MSG_DB_QUERY)
             {
-                rest = string.Format(" = MSG_DB_QUERY");
+                rest = " = MSG_DB_QUERY";
             }
             else if (message.Type == Message.MsgType.MSG_DB_QUERYEX)
             {
@@ -789,11 +789,11 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             else if (message.Type == Message.MsgType.MSG_DB_GET)
             {
-                rest = string.Format(" = MSG_DB_GET");
+                rest = " = MSG_DB_GET";
             }
             else if (message.Type == Message.MsgType.MSG_DB_DELETE)
             {
-                rest = string.Format(" = MSG_DB_DELETE");
+                rest = " = MSG_DB_DELETE";
             }
             else if (message.Type == Message.MsgType.MSG_DB_SET_GET)
             {
@@ -802,11 +802,11 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             else if (message.Type == Message.MsgType.MSG_DB_NOTIFICATION)
             {
-                rest = string.Format(" = MSG_DB_NOTIFICATION");
+                rest = " = MSG_DB_NOTIFICATION";
             }
             else if (message.Type == Message.MsgType.MSG_DB_DELETEEX)
             {
-                rest = string.Format(" = MSG_DB_DELETEEX");
+                rest = " = MSG_DB_DELETEEX";
             }
             else if (message.Type == Message.MsgType.MSG_DB_ROW)
             {
@@ -815,7 +815,7 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             else
             {
-                rest = string.Format(" = @@UNKNOWN!");
+                rest = " = @@UNKNOWN!";
             }
 
             Log.WriteInfo(32768ul, "{0} slot({1}), id(0x{2:X4}), type(0x{3,8:X8}), size({4}){5}", prefix, message.ID & m_nMask, message.ID, message.Type, message.Size, rest);

@@ -24,7 +24,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 m_DatasetFactories.Remove(dsName);
             m_DatasetFactories.Add(dsName, factory);
             RegisterSchema(dsName, fields);
-            return (int)PrxCom.HRESULT.S_OK;
+            return PrxCom.HRESULT.S_OK;
         }
 
         private void RegisterSchema(string dsName, SchemaField[] fields)

@@ -136,7 +136,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     int bytesRead = await stream.ReadAsync(chunk, 0, Math.Min(chunk.Length, remaining));
                     if (bytesRead == 0)
                     {
-                        new Proxy.Mono.Utility.PrxLog.Logger("MsgServer").WriteInfo(0x8000UL, "ReadSizeInBytesAsync Got EOS.");
+                        Debug.Log.WriteInfo(0x8000UL, "ReadSizeInBytesAsync Got EOS.");
                         return null;
                     }
                     ms.Write(chunk, 0, bytesRead);
@@ -155,7 +155,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 int bytesRead = await stream.ReadAsync(buffer, bytesReadSoFar, sizeInBytes-bytesReadSoFar);
                 if (bytesRead == 0)
                 {
-                    new Proxy.Mono.Utility.PrxLog.Logger("MsgServer").WriteInfo(0x8000UL, "ReadSizeInBytesAsync Got EOS.");
+                    Debug.Log.WriteInfo(0x8000UL, "ReadSizeInBytesAsync Got EOS.");
                     buffer = null;
                     break;
                 }
