@@ -11,9 +11,9 @@ namespace Proxy.Mono.Transport.MsgServer
 		public int nbytes_;
 		public int nbytestotal_;
 
-		public TableCBEventArgs(int e, int totalbytes)
+		public TableCBEventArgs(int nbytes, int totalbytes)
 		{
-			nbytes_ = e;
+			nbytes_ = nbytes;
 			nbytestotal_ = totalbytes;
 		}
 	}
@@ -38,13 +38,13 @@ namespace Proxy.Mono.Transport.MsgServer
 			m_hrLastResult = 0;
 		}
 
-		public abstract void OnRow(Mono.Utility.PrxCom.Record pRecord);
+		public abstract void OnRow(Record pRecord);
 		public static int DB_NOTIFY_ROW_INTERVAL = 500;
 
-		protected void FireTableCBEvent(int e) 
+		protected void FireTableCBEvent(int nbytes) 
 		{
 			if (TableCBEvent != null) {
-				TableCBEvent(this, new TableCBEventArgs(e, m_nTotalBytes));
+				TableCBEvent(this, new TableCBEventArgs(nbytes, m_nTotalBytes));
 			}
 		}
 

@@ -14,7 +14,7 @@ namespace Proxy.Mono.Transport.MsgServer
     // us to make multiple simultaneous requests.
     public class RpcClient : IMsgSrvReplyTarget
     {
-        private Object di = null;
+        private Object replyTarget_ = null;
 
         private RpcCommand request_;
         private RpcReply reply_;
@@ -25,11 +25,11 @@ namespace Proxy.Mono.Transport.MsgServer
 
         Proxy.Mono.Utility.PrxLog.InstanceLogger instanceLogger;
 
-        public RpcClient(MessageServer e, uint aFunction)
+        public RpcClient(MessageServer messageServer, uint aFunction)
         {
             Log.WriteInfo(Proxy.Mono.Utility.PrxLog.Messages.RpcClient, "RpcClient encoding outgoing function ({0})", aFunction );
 
-            messageServer_ = e;
+            messageServer_ = messageServer;
             done_    = new AsyncAutoResetEvent(false);
             result_  = 0;
             request_ = new RpcCommand( aFunction );
@@ -69,7 +69,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 return HRESULT.E_INVALIDARG;
             }
 
-            Task asyncInvoke = Task.Run(
+            Task.Run(
                 async () =>
                 {
                     await InvokeDoItAsync();
@@ -110,7 +110,7 @@ namespace Proxy.Mono.Transport.MsgServer
         // IMsgSrvReplyTarget inferface methods...
         public Object ReplyTarget
         {
-            get { return di; }
+            get { return replyTarget_; }
         }
 
         public int Reply( Message m )
